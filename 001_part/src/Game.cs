@@ -18,7 +18,7 @@ internal static class Game
     public static readonly string Root = AppDomain.CurrentDomain.BaseDirectory;
     public static readonly string Client = Path.Combine(Root, "Client");
 
-    private sealed class Settings { public string Server; public int Port; public string[] Files; public int[] Slots; public Dictionary<string, int> Controller; }
+    private sealed class Settings { public string Server { get; set; } public int Port { get; set; } public string[] Files { get; set; } public int[] Slots { get; set; } public Dictionary<string, int> Controller { get; set; } }
     // Read on every call, so an edited bb2.json counts without a restart.
     private static Settings Load() { return new JavaScriptSerializer().Deserialize<Settings>(File.ReadAllText(Path.Combine(Root, "bb2.json"))); }
 
