@@ -118,7 +118,7 @@ public class LauncherTests
     {
         var form = Sandbox.Open("BB2", "Launcher", false);
         var volume = Sandbox.Private<TrackBar>(form, "volume");
-        string file = Sandbox.Private<string>(form, "volumeFile");
+        string file = Sandbox.Private<string>(form, "volumeFile"), before = File.ReadAllText(file);
         volume.Value = volume.Value == 64 ? 65 : 64;
         Assert.Equal(volume.Value.ToString(), File.ReadAllText(file));
         File.WriteAllText(file, "12");
@@ -128,5 +128,6 @@ public class LauncherTests
         Sandbox.Until(() => DateTime.Now > end);
         Assert.Equal(12, volume.Value);
         Assert.Equal("150", File.ReadAllText(file));
+        File.WriteAllText(file, before);
     }
 }
