@@ -1,7 +1,8 @@
 /* Stand-in for the three Windows API functions that DisplaySettings.exe calls, which Linux lacks:
    user32.dll SetProcessDPIAware and kernel32.dll GetPrivateProfileString and
    WritePrivateProfileString. Built with gcc as libuser32.so and libkernel32.so beside
-   DisplaySettings.exe, where Mono looks for them. The declarations say CharSet.Unicode, so strings
+   DisplaySettings.exe: Mono finds libuser32.so there by itself, and libkernel32.so through the
+   dllmap in DisplaySettings.exe.config. The declarations say CharSet.Unicode, so strings
    come and go as UTF-16; the INI files are kept as UTF-8 text. Section and key names match without
    regard to case, as on Windows. */
 #include <iconv.h>
@@ -102,8 +103,7 @@ uint32_t GetPrivateProfileString(const uint16_t *section, const uint16_t *key, c
     ini file = load(file_name);
     long end, line = find(&file, name, entry, &end);
     uint32_t count = 0;
-    size_t bytes = 0;
-    if (line >= 0) { value = value_of(file.lines[line], entry); text = convert("UTF-16LE", "UTF-8", value, strlen(value), &bytes); }
+    if (line >= 0) { value = value_of(file.lines[line], entry); text = convert("UTF-16LE", "UTF-8", value, strlen(value), NULL); }
     const uint16_t *source = text ? (const uint16_t *)text : fallback;
     if (size > 0) {
         while (source && source[count] && count < size - 1) { buffer[count] = source[count]; count++; }

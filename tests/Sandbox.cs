@@ -26,7 +26,12 @@ public sealed class Sandbox : MarshalByRefObject
     public static void Run(Type tests, string method, string folder = "")
     {
         string root = Path.Combine(Path.GetTempPath(), "bb2-" + Guid.NewGuid().ToString("N")) + "/";
-        foreach (string file in Directory.GetFiles(Build, "*", SearchOption.AllDirectories)) { Directory.CreateDirectory(Path.GetDirectoryName(root + file.Substring(Build.Length + 1))); File.Copy(file, root + file.Substring(Build.Length + 1)); }
+        foreach (string file in Directory.GetFiles(Build, "*", SearchOption.AllDirectories))
+        {
+            string copy = root + file.Substring(Build.Length + 1);
+            Directory.CreateDirectory(Path.GetDirectoryName(copy));
+            File.Copy(file, copy);
+        }
         var domain = AppDomain.CreateDomain(method, null, new AppDomainSetup { ApplicationBase = root + folder });
         string failure = ((Sandbox)domain.CreateInstanceFromAndUnwrap(typeof(Sandbox).Assembly.Location, typeof(Sandbox).FullName)).Step(tests.FullName, method);
         foreach (int pid in Pids(root)) try { Process.GetProcessById(pid).Kill(); } catch (Exception) { }
