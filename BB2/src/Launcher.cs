@@ -21,10 +21,10 @@ internal static class Program
             {
                 // The result text goes to the file named by the second argument, and the exit code
                 // reports success.
-                string until = args[0] == "--verify"
+                string result = args[0] == "--verify"
                     ? "PASS: " + Game.Verify() + " files and all server address slots; no game launched or registry changed."
                     : "Server reachable: " + Game.Online().GetAwaiter().GetResult();
-                File.WriteAllText(args[1], until);
+                File.WriteAllText(args[1], result);
                 return 0;
             }
             catch (Exception exception)
