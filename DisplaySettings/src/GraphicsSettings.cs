@@ -9,8 +9,8 @@ using System.Windows.Forms;
 
 internal class GraphicsSettings : Form {
     private static readonly string Client = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
-    private static readonly string Ini = Path.Combine(Client, "melvetor-display.ini");
-    private static readonly string Graphics = Path.Combine(Client, "melvetor-graphics.ini");
+    private static readonly string DisplayIni = Path.Combine(Client, "melvetor-display.ini");
+    private static readonly string GraphicsIni = Path.Combine(Client, "melvetor-graphics.ini");
 
     [DllImport("user32.dll")] private static extern bool SetProcessDPIAware();
     [DllImport("kernel32.dll", CharSet=CharSet.Unicode)] private static extern uint GetPrivateProfileString(string section,string key,string fallback,StringBuilder value,uint size,string file);
@@ -19,7 +19,7 @@ internal class GraphicsSettings : Form {
     /// Values longer than 255 characters are cut off by the 256-character buffer.
     /// </summary>
     private static string Read(string section,string key,string fallback,string file){ var b=new StringBuilder(256); GetPrivateProfileString(section,key,fallback,b,256,file); return b.ToString(); }
-    private static string Display(string key,string fallback){ return Read("Display",key,fallback,Ini); }
+    private static string Display(string key,string fallback){ return Read("Display",key,fallback,DisplayIni); }
     private static int Pick(string value,string[] values,int fallback){ int i=Array.IndexOf(values,value); return i<0?fallback:i; }
 
     private ComboBox monitor=new ComboBox(), mode=new ComboBox(), resolution=new ComboBox(), preset=new ComboBox(), scale=new ComboBox(), filter=new ComboBox(), color=new ComboBox();
@@ -49,14 +49,14 @@ internal class GraphicsSettings : Form {
         // attached.
         for(int i=0;i<screens.Count;i++) if(screens[i].DeviceName==Display("Monitor","")) monitor.SelectedIndex=i;
         scale.SelectedIndex=Pick(Display("RenderScalePercent","100"),new string[]{"100","125","150","200"},0);
-        filter.SelectedIndex=Pick(Read("Graphics","Anisotropy","1",Graphics),new string[]{"1","4","8","16"},0);
+        filter.SelectedIndex=Pick(Read("Graphics","Anisotropy","1",GraphicsIni),new string[]{"1","4","8","16"},0);
         // ColorGrade "0" means Original. Otherwise ColorStyle "2" means Natural (index 1) and any
         // other value means Warm (index 2). Save writes the inverse mapping, so a load followed by
         // a save keeps the file unchanged.
-        color.SelectedIndex=Read("Graphics","ColorGrade","0",Graphics)=="0"?0:(Read("Graphics","ColorStyle","1",Graphics)=="2"?1:2);
+        color.SelectedIndex=Read("Graphics","ColorGrade","0",GraphicsIni)=="0"?0:(Read("Graphics","ColorStyle","1",GraphicsIni)=="2"?1:2);
         // A disabled graphics section overrides the stored filter and color and shows them as game
         // defaults.
-        if(Read("Graphics","Enabled","1",Graphics)=="0"){ filter.SelectedIndex=0; color.SelectedIndex=0; }
+        if(Read("Graphics","Enabled","1",GraphicsIni)=="0"){ filter.SelectedIndex=0; color.SelectedIndex=0; }
         // Any render scale other than 100% means Custom. Filter "Game default" with Original color
         // means Standard. 16× with Natural or Warm maps to the preset whose index equals the color
         // index (1 Enhanced, 2 Warm). Every other combination is Custom.
@@ -120,13 +120,13 @@ internal class GraphicsSettings : Form {
         var before=new Dictionary<string,byte[]>();
         try {
             Directory.CreateDirectory(backupDir);
-            foreach(string item in new string[]{Ini,Graphics}){
+            foreach(string item in new string[]{DisplayIni,GraphicsIni}){
                 // A null entry records that the file did not exist, so a rollback deletes any file
                 // the failed save created.
                 before[item]=File.Exists(item)?File.ReadAllBytes(item):null;
                 if(before[item]!=null) File.WriteAllBytes(Path.Combine(backupDir,stamp+"-"+Path.GetFileName(item)),before[item]);
             }
-            Write("Display",values,Ini); Write("Graphics",graphics,Graphics);
+            Write("Display",values,DisplayIni); Write("Graphics",graphics,GraphicsIni);
             status.Text="Saved. Restart the game to apply.";
             return true;
         }
@@ -148,6 +148,6 @@ internal class GraphicsSettings : Form {
     /// The game is not started while a client process is running. The executable is looked up one
     /// folder above this tool and started in its own folder.
     /// </summary>
-    private void Launch(){ if(Process.GetProcessesByName("Psobb").Length>0||Process.GetProcessesByName("Psobb-Melvetor").Length>0){ MessageBox.Show("Quit and close PSO normally, then choose Save & Play."); return; } string client=Path.GetFullPath(Path.Combine(Client,@"..\BB2.exe")); if(!File.Exists(client)){MessageBox.Show("Settings saved. Open PSO Blue Burst 2 to play.");return;} Process.Start(new ProcessStartInfo(client,"--play"){WorkingDirectory=Path.GetDirectoryName(client),UseShellExecute=false}); Close(); }
+    private void Launch(){ if(Process.GetProcessesByName("Psobb").Length>0||Process.GetProcessesByName("Psobb-Melvetor").Length>0){ MessageBox.Show("Quit and close PSO normally, then choose Save & Play."); return; } string launcher=Path.GetFullPath(Path.Combine(Client,@"..\BB2.exe")); if(!File.Exists(launcher)){MessageBox.Show("Settings saved. Open PSO Blue Burst 2 to play.");return;} Process.Start(new ProcessStartInfo(launcher,"--play"){WorkingDirectory=Path.GetDirectoryName(launcher),UseShellExecute=false}); Close(); }
     [STAThread] private static void Main(){ SetProcessDPIAware(); Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false); Application.Run(new GraphicsSettings()); }
 }
